@@ -1,0 +1,291 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+using System.Threading;
+using NetLib.COM;
+using NativeLayer;
+
+namespace NetLib;
+
+[Guid("6ABAB802-80B4-4485-BD62-929508D638D4")]
+[ComDefaultInterface(typeof(IPortForwardingConfigurator))]
+[ComSourceInterfaces(typeof(IPortForwardingConfiguratorEvents))]
+[ClassInterface(ClassInterfaceType.None)]
+public partial class PortForwardingConfigurator : IPortForwardingConfigurator, IObjectSafety, IDisposable
+{
+	[ComVisible(false)]
+	public delegate void OperationStartedHandler();
+
+	[ComVisible(false)]
+	public delegate void StatusUpdatedHandler(StatusUpdatedEventArgs eventArgsPtr);
+
+	[ComVisible(false)]
+	public delegate void ConfigValueUpdatedHandler(ConfigValueUpdatedEventArgs eventArgsPtr);
+
+	[ComVisible(false)]
+	public delegate void AuthenticationRequestedHandler(AuthenticationRequestedEventArgs eventArgsPtr);
+
+	[ComVisible(false)]
+	public delegate void OperationFinishedHandler(OperationFinishedEventArgs eventArgsPtr);
+
+	[ComVisible(false)]
+	public delegate void ConfiguratorEventHandler(PortForwardingConfigurator senderPtr, EventId eventId, NetLibEventArgs eventArgsPtr);
+
+	private OperationStartedHandler OperationStartedEvent;
+
+	private StatusUpdatedHandler StatusUpdatedEvent;
+
+	private ConfigValueUpdatedHandler ConfigValueUpdatedEvent;
+
+	private AuthenticationRequestedHandler AuthenticationRequestedEvent;
+
+	private OperationFinishedHandler OperationFinishedEvent;
+
+	private ConfiguratorEventHandler ConfiguratorEventEvent;
+
+	private ConfiguratorEventHandler m_handlersPtr;
+
+	private Thread m_workingThreadPtr;
+
+	private NetLibEventTranslator m_eventTranslatorPtr;
+
+	private unsafe CNetLibCallbackHandler* m_callbackHandlerPtr;
+
+	private ConfigurationParams m_routerInfoPtr;
+
+	public event OperationStartedHandler OperationStarted
+	{
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		add => OperationStartedEvent = (OperationStartedHandler)Delegate.Combine(OperationStartedEvent, value);
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		remove => OperationStartedEvent = (OperationStartedHandler)Delegate.Remove(OperationStartedEvent, value);
+	}
+
+	protected void raise_OperationStarted()
+	{
+		var operationStartedEvent = OperationStartedEvent;
+		operationStartedEvent?.Invoke();
+	}
+
+	public event StatusUpdatedHandler StatusUpdated
+	{
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		add => StatusUpdatedEvent = (StatusUpdatedHandler)Delegate.Combine(StatusUpdatedEvent, value);
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		remove => StatusUpdatedEvent = (StatusUpdatedHandler)Delegate.Remove(StatusUpdatedEvent, value);
+	}
+
+	protected void raise_StatusUpdated(StatusUpdatedEventArgs value0)
+	{
+		var statusUpdatedEvent = StatusUpdatedEvent;
+		statusUpdatedEvent?.Invoke(value0);
+	}
+
+	public event ConfigValueUpdatedHandler ConfigValueUpdated
+	{
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		add => ConfigValueUpdatedEvent = (ConfigValueUpdatedHandler)Delegate.Combine(ConfigValueUpdatedEvent, value);
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		remove => ConfigValueUpdatedEvent = (ConfigValueUpdatedHandler)Delegate.Remove(ConfigValueUpdatedEvent, value);
+	}
+
+	protected void raise_ConfigValueUpdated(ConfigValueUpdatedEventArgs value0)
+	{
+		var configValueUpdatedEvent = ConfigValueUpdatedEvent;
+		configValueUpdatedEvent?.Invoke(value0);
+	}
+
+	public event AuthenticationRequestedHandler AuthenticationRequested
+	{
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		add => AuthenticationRequestedEvent = (AuthenticationRequestedHandler)Delegate.Combine(AuthenticationRequestedEvent, value);
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		remove => AuthenticationRequestedEvent = (AuthenticationRequestedHandler)Delegate.Remove(AuthenticationRequestedEvent, value);
+	}
+
+	protected void raise_AuthenticationRequested(AuthenticationRequestedEventArgs value0)
+	{
+		var authenticationRequestedEvent = AuthenticationRequestedEvent;
+		authenticationRequestedEvent?.Invoke(value0);
+	}
+
+	public event OperationFinishedHandler OperationFinished
+	{
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		add => OperationFinishedEvent = (OperationFinishedHandler)Delegate.Combine(OperationFinishedEvent, value);
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		remove => OperationFinishedEvent = (OperationFinishedHandler)Delegate.Remove(OperationFinishedEvent, value);
+	}
+
+	protected void raise_OperationFinished(OperationFinishedEventArgs value0)
+	{
+		var operationFinishedEvent = OperationFinishedEvent;
+		operationFinishedEvent?.Invoke(value0);
+	}
+
+	public virtual event ConfiguratorEventHandler ConfiguratorEvent
+	{
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		add => ConfiguratorEventEvent = (ConfiguratorEventHandler)Delegate.Combine(ConfiguratorEventEvent, value);
+		[MethodImpl(MethodImplOptions.Synchronized)]
+		remove => ConfiguratorEventEvent = (ConfiguratorEventHandler)Delegate.Remove(ConfiguratorEventEvent, value);
+	}
+
+	protected virtual void raise_ConfiguratorEvent(PortForwardingConfigurator value0, EventId value1, NetLibEventArgs value2)
+	{
+		var configuratorEventEvent = ConfiguratorEventEvent;
+		configuratorEventEvent?.Invoke(value0, value1, value2);
+	}
+
+	private unsafe void ReleaseResources()
+	{
+		var routerInfoPtr = m_routerInfoPtr;
+		routerInfoPtr?.Dispose();
+		var callbackHandlerPtr = m_callbackHandlerPtr;
+		if (callbackHandlerPtr != null)
+		{
+			_ = Module1.SMNetLibDestroyCallbackHandler(callbackHandlerPtr, 1u);
+		}
+	}
+
+	public virtual unsafe int GetInterfaceSafetyOptions(_GUID* iidRef, uint* supportedOptionsPtr, uint* enabledOptionsPtr)
+	{
+		*(int*)supportedOptionsPtr = 3;
+		*(int*)enabledOptionsPtr = 3;
+		var result = 0;
+		return result;
+	}
+
+	public virtual unsafe int SetInterfaceSafetyOptions(_GUID* iidRef, uint optionsToSet, uint enabledOptions)
+	{
+		var result = 0;
+		return result;
+	}
+
+	private static unsafe void DoConfiguration(object routerInfoPtr)
+	{
+		SMNetLibRouterInfo* ptr = null;
+		PortForwardingConfigurator portForwardingConfigurator = null;
+		OperationFinishedHandler operationFinishedHandler;
+		OperationFinishedEventArgs operationFinishedEventArgs = null;
+		operationFinishedHandler = null;
+		portForwardingConfigurator = (PortForwardingConfigurator)routerInfoPtr;
+		ptr = portForwardingConfigurator.m_routerInfoPtr.NativeRouterInfo;
+		var num = Module1.SMNetLibConfigurePortForwarding(ptr);
+		operationFinishedEventArgs = new OperationFinishedEventArgs((SMNetLibRouterInfo.EResult)ptr->eResult, num, (uint)ptr->nHResult, ptr->nRouterIpPort, ptr->tszUpdateURIPtr);
+		portForwardingConfigurator.raise_ConfiguratorEvent(portForwardingConfigurator, EventId.OperationFinished, operationFinishedEventArgs);
+		operationFinishedHandler = portForwardingConfigurator.OperationFinishedEvent;
+		operationFinishedHandler?.Invoke(operationFinishedEventArgs);
+	}
+
+	private void OnStatusUpdated(StatusUpdatedEventArgs eventArgsPtr)
+	{
+		StatusUpdatedHandler statusUpdatedHandler = null;
+		raise_ConfiguratorEvent(this, EventId.StatusUpdated, eventArgsPtr);
+		statusUpdatedHandler = StatusUpdatedEvent;
+		statusUpdatedHandler?.Invoke(eventArgsPtr);
+	}
+
+	private void OnConfigValueUpdated(ConfigValueUpdatedEventArgs eventArgsPtr)
+	{
+		ConfigValueUpdatedHandler configValueUpdatedHandler = null;
+		raise_ConfiguratorEvent(this, EventId.ConfigValueUpdated, eventArgsPtr);
+		configValueUpdatedHandler = ConfigValueUpdatedEvent;
+		configValueUpdatedHandler?.Invoke(eventArgsPtr);
+	}
+
+	private void OnAuthenticationRequested(AuthenticationRequestedEventArgs eventArgsPtr)
+	{
+		AuthenticationRequestedHandler authenticationRequestedHandler = null;
+		raise_ConfiguratorEvent(this, EventId.AuthenticationRequested, eventArgsPtr);
+		authenticationRequestedHandler = AuthenticationRequestedEvent;
+		authenticationRequestedHandler?.Invoke(eventArgsPtr);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public virtual unsafe bool Start(int ipAddress, int ipPort)
+	{
+		bool result;
+		if (m_workingThreadPtr != null && m_workingThreadPtr.ThreadState != ThreadState.Stopped)
+		{
+			result = false;
+		}
+		else
+		{
+			var routerInfoPtr = m_routerInfoPtr;
+			routerInfoPtr.NativeRouterInfo->nHostIpAddress = (uint)ipAddress;
+			var routerInfoPtr2 = m_routerInfoPtr;
+			routerInfoPtr2.NativeRouterInfo->nHostIpPort = (ushort)ipPort;
+			m_workingThreadPtr = new Thread(DoConfiguration);
+			m_workingThreadPtr.Priority = ThreadPriority.Normal;
+			m_workingThreadPtr.IsBackground = true;
+			m_workingThreadPtr.Name = "PortForwardingConfigurator";
+			m_workingThreadPtr.Start(this);
+			raise_ConfiguratorEvent(this, EventId.OperationStarted, null);
+			raise_OperationStarted();
+			result = true;
+		}
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public virtual unsafe bool Cancel()
+	{
+		bool result;
+		if (m_workingThreadPtr == null)
+		{
+			result = false;
+		}
+		else
+		{
+			var threadState = m_workingThreadPtr.ThreadState;
+			var num = ThreadState.Background;
+			if (threadState == num)
+			{
+				bool result2;
+				if (Module1.SMNetLibCancelPortForwarding(m_routerInfoPtr.NativeRouterInfo) == 0)
+				{
+					var flag = true;
+					result2 = flag;
+				}
+				else
+				{
+					var flag = false;
+					result2 = flag;
+				}
+				result = result2;
+			}
+			else
+			{
+				var flag = false;
+				result = flag;
+			}
+		}
+		return result;
+	}
+
+	public virtual ConfigurationParams Params
+	{
+		get
+		{
+			var routerInfoPtr = m_routerInfoPtr;
+			return routerInfoPtr;
+		}
+	}
+
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+	{
+		if (t)
+		{
+			ReleaseResources();
+		}
+	}
+
+	public void Dispose()
+	{
+		Dispose(t: true);
+		GC.SuppressFinalize(this);
+	}
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+using NetLib.COM;
+using NativeLayer;
+
+namespace NetLib;
+
+[Guid("A5B69564-B24F-4a6f-8260-F98E7A18843E")]
+[ClassInterface(ClassInterfaceType.None)]
+[ComDefaultInterface(typeof(IUtils))]
+public partial class Utils : IUtils, IObjectSafety
+{
+	public virtual unsafe int GetInterfaceSafetyOptions(_GUID* iidRef, uint* supportedOptionsPtr, uint* enabledOptionsPtr)
+	{
+		*(int*)supportedOptionsPtr = 3;
+		*(int*)enabledOptionsPtr = 3;
+		var result = 0;
+		return result;
+	}
+
+	public virtual unsafe int SetInterfaceSafetyOptions(_GUID* iidRef, uint optionsToSet, uint enabledOptions)
+	{
+		var result = 0;
+		return result;
+	}
+}
