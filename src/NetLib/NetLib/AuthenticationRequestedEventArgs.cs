@@ -11,6 +11,10 @@ public class AuthenticationRequestedEventArgs : NetLibEventArgs, IAuthentication
 {
 	private bool m_cancelLogin;
 
+	internal AuthenticationRequestedEventArgs()
+	{
+	}
+
 	public virtual bool CancelLogin
 	{
 		[return: MarshalAs(UnmanagedType.U1)]

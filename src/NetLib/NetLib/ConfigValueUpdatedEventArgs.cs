@@ -13,6 +13,12 @@ public class ConfigValueUpdatedEventArgs : NetLibEventArgs, IConfigValueUpdatedE
 
 	private string m_valuePtr;
 
+	internal ConfigValueUpdatedEventArgs(string key, string value)
+	{
+		m_keyPtr = key;
+		m_valuePtr = value;
+	}
+
 	public virtual string Key
 	{
 		get

@@ -7,6 +7,11 @@ internal class NetLibEventTranslator : EventTranslator
 {
 	private ConfigurationParams m_cfgParamsPtr;
 
+	internal NetLibEventTranslator(ConfigurationParams cfgParams)
+	{
+		m_cfgParamsPtr = cfgParams;
+	}
+
 	internal event StatusUpdatedHandler StatusUpdated;
 
 	protected void raise_StatusUpdated(StatusUpdatedEventArgs value0)

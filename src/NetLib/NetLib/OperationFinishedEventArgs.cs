@@ -3,6 +3,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using NetLib.COM;
+using NativeLayer;
 
 namespace NetLib;
 
@@ -20,6 +21,15 @@ public class OperationFinishedEventArgs : NetLibEventArgs, IOperationFinishedEve
 	private string m_uriPtr;
 
 	private int m_hResult;
+
+	internal unsafe OperationFinishedEventArgs(SMNetLibRouterInfo.EResult result, uint routerIpAddress, uint hResult, ushort routerIpPort, char* routerUri)
+	{
+		m_result = (Result)result;
+		m_ipAddressPtr = new IPAddress(routerIpAddress);
+		m_hResult = (int)hResult;
+		m_ipPort = (short)routerIpPort;
+		m_uriPtr = new string(routerUri);
+	}
 
 	public virtual Result OperationResult
 	{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -54,6 +55,19 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 	private unsafe CNetLibCallbackHandler* m_callbackHandlerPtr;
 
 	private ConfigurationParams m_routerInfoPtr;
+
+	public unsafe PortForwardingConfigurator()
+	{
+		m_routerInfoPtr = new ConfigurationParams();
+		m_eventTranslatorPtr = new NetLibEventTranslator(m_routerInfoPtr);
+		m_eventTranslatorPtr.StatusUpdated += OnStatusUpdated;
+		m_eventTranslatorPtr.ConfigValueUpdated += OnConfigValueUpdated;
+		m_eventTranslatorPtr.AuthenticationRequested += OnAuthenticationRequested;
+		m_callbackHandlerPtr = Module1.SMNetLibCreateCallbackHandler(m_eventTranslatorPtr);
+		m_routerInfoPtr.NativeRouterInfo->pCallbackHandler = m_callbackHandlerPtr;
+	}
+
+	public virtual ArrayList GetIPAdapters(int maxEntries) => new Utils().GetIPAdapters(maxEntries);
 
 	public event OperationStartedHandler OperationStarted
 	{

@@ -15,6 +15,13 @@ public class StatusUpdatedEventArgs : NetLibEventArgs, IStatusUpdatedEventArgs
 
 	private int m_param2Ptr;
 
+	internal StatusUpdatedEventArgs(Status status, int param1, int param2)
+	{
+		m_status = status;
+		m_param1Ptr = param1;
+		m_param2Ptr = param2;
+	}
+
 	public virtual Status OperationStatus
 	{
 		get

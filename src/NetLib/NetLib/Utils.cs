@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using NetLib.COM;
@@ -11,6 +12,22 @@ namespace NetLib;
 [ComDefaultInterface(typeof(IUtils))]
 public partial class Utils : IUtils, IObjectSafety
 {
+	public virtual unsafe ArrayList GetIPAdapters(int maxEntries)
+	{
+		var addresses = new uint[maxEntries];
+		int count;
+		fixed (uint* addressesPtr = addresses)
+		{
+			count = Module1.SMNetLibGetIPAdapters(addressesPtr, maxEntries);
+		}
+		var adapters = new ArrayList();
+		for (var i = 0; i < count; i++)
+		{
+			adapters.Add((int)addresses[i]);
+		}
+		return adapters;
+	}
+
 	public virtual unsafe int GetInterfaceSafetyOptions(_GUID* iidRef, uint* supportedOptionsPtr, uint* enabledOptionsPtr)
 	{
 		*(int*)supportedOptionsPtr = 3;

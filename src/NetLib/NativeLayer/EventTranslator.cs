@@ -1,0 +1,6 @@
+namespace NativeLayer;
+
+internal abstract class EventTranslator
+{
+	internal abstract void Translate(object eventArgsPtr);
+}

@@ -1,0 +1,5 @@
+namespace NetLib;
+
+public class NetLibEventArgs
+{
+}
