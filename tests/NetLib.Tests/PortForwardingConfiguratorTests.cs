@@ -157,7 +157,7 @@ public class PortForwardingConfiguratorTests
 	}
 
 	[Fact]
-	public void CancelStopsTheDetectionAndStartIsRefusedDuringARun()
+	public void CancelOrDisposeStopsTheDetectionAndStartIsRefusedDuringARun()
 	{
 		using var router = StartRouter(upnp: false);
 		using var configurator = new PortForwardingConfigurator();
@@ -170,5 +170,12 @@ public class PortForwardingConfiguratorTests
 		});
 		Assert.Equal(new[] { "DetectingUpnpIGD", "Cancelling" }, Steps(events));
 		Assert.Equal((Result.Failed, unchecked((int)0x80004004)), Outcome(events));
+		var disposed = new PortForwardingConfigurator();
+		OperationFinishedEventArgs finished = null;
+		disposed.OperationFinished += e => finished = e;
+		Assert.True(disposed.Start(HostIp, 5006));
+		disposed.Dispose();
+		Assert.Equal(unchecked((int)0x80004004), finished?.HResult);
+		disposed.Dispose();
 	}
 }

@@ -88,7 +88,6 @@ internal static unsafe class Module1
 		pInfo->nHResult = 0;
 		pInfo->nRouterIpPort = 0;
 		SMNetLibSetString(&pInfo->tszUpdateURIPtr, null);
-		pInfo->bCancel = 0;
 		var nRouterIpAddress = 0u;
 		try
 		{

@@ -11,7 +11,7 @@ namespace NetLib;
 [ComDefaultInterface(typeof(IConfigurationParams))]
 public class ConfigurationParams : IConfigurationParams, IDisposable
 {
-	private unsafe readonly SMNetLibRouterInfo* m_routerInfoPtr = Module1.SMNetLibCreateRouterInfo();
+	private unsafe SMNetLibRouterInfo* m_routerInfoPtr = Module1.SMNetLibCreateRouterInfo();
 
 	internal unsafe SMNetLibRouterInfo* NativeRouterInfo => m_routerInfoPtr;
 
@@ -49,5 +49,12 @@ public class ConfigurationParams : IConfigurationParams, IDisposable
 		set => m_routerInfoPtr->nFlags = (int)value;
 	}
 
-	public unsafe void Dispose() => Module1.SMNetLibDestroyRouterInfo(m_routerInfoPtr);
+	public unsafe void Dispose()
+	{
+		if (m_routerInfoPtr != null)
+		{
+			Module1.SMNetLibDestroyRouterInfo(m_routerInfoPtr);
+			m_routerInfoPtr = null;
+		}
+	}
 }

@@ -155,12 +155,18 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 
 	private unsafe void ReleaseResources()
 	{
+		if (m_workingThreadPtr != null && m_workingThreadPtr != Thread.CurrentThread)
+		{
+			Cancel();
+			m_workingThreadPtr.Join();
+		}
 		var routerInfoPtr = m_routerInfoPtr;
 		routerInfoPtr?.Dispose();
 		var callbackHandlerPtr = m_callbackHandlerPtr;
 		if (callbackHandlerPtr != null)
 		{
 			_ = Module1.SMNetLibDestroyCallbackHandler(callbackHandlerPtr, 1u);
+			m_callbackHandlerPtr = null;
 		}
 	}
 
@@ -232,6 +238,7 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 			routerInfoPtr.NativeRouterInfo->nHostIpAddress = (uint)ipAddress;
 			var routerInfoPtr2 = m_routerInfoPtr;
 			routerInfoPtr2.NativeRouterInfo->nHostIpPort = (ushort)ipPort;
+			routerInfoPtr2.NativeRouterInfo->bCancel = 0;
 			m_workingThreadPtr = new Thread(DoConfiguration);
 			m_workingThreadPtr.Priority = ThreadPriority.Normal;
 			m_workingThreadPtr.IsBackground = true;
