@@ -38,25 +38,17 @@ internal class NetLibEventTranslator : EventTranslator
 
 	internal override void Translate(object eventArgsPtr)
 	{
-		AuthenticationRequestedHandler authenticationRequestedHandler;
-		ConfigValueUpdatedHandler configValueUpdatedHandler;
-		StatusUpdatedHandler statusUpdatedHandler = null;
-		configValueUpdatedHandler = null;
-		authenticationRequestedHandler = null;
 		if (eventArgsPtr.GetType() == typeof(StatusUpdatedEventArgs))
 		{
-			statusUpdatedHandler = StatusUpdated;
-			statusUpdatedHandler?.Invoke((StatusUpdatedEventArgs)eventArgsPtr);
+			StatusUpdated?.Invoke((StatusUpdatedEventArgs)eventArgsPtr);
 		}
 		else if (eventArgsPtr.GetType() == typeof(ConfigValueUpdatedEventArgs))
 		{
-			configValueUpdatedHandler = ConfigValueUpdated;
-			configValueUpdatedHandler?.Invoke((ConfigValueUpdatedEventArgs)eventArgsPtr);
+			ConfigValueUpdated?.Invoke((ConfigValueUpdatedEventArgs)eventArgsPtr);
 		}
 		else if (eventArgsPtr.GetType() == typeof(AuthenticationRequestedEventArgs))
 		{
-			authenticationRequestedHandler = AuthenticationRequested;
-			authenticationRequestedHandler?.Invoke((AuthenticationRequestedEventArgs)eventArgsPtr);
+			AuthenticationRequested?.Invoke((AuthenticationRequestedEventArgs)eventArgsPtr);
 		}
 	}
 

@@ -172,8 +172,8 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 
 	public virtual unsafe int GetInterfaceSafetyOptions(_GUID* iidRef, uint* supportedOptionsPtr, uint* enabledOptionsPtr)
 	{
-		*(int*)supportedOptionsPtr = 3;
-		*(int*)enabledOptionsPtr = 3;
+		*supportedOptionsPtr = 3;
+		*enabledOptionsPtr = 3;
 		var result = 0;
 		return result;
 	}
@@ -186,42 +186,30 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 
 	private static unsafe void DoConfiguration(object routerInfoPtr)
 	{
-		SMNetLibRouterInfo* ptr = null;
-		PortForwardingConfigurator portForwardingConfigurator = null;
-		OperationFinishedHandler operationFinishedHandler;
-		OperationFinishedEventArgs operationFinishedEventArgs = null;
-		operationFinishedHandler = null;
-		portForwardingConfigurator = (PortForwardingConfigurator)routerInfoPtr;
-		ptr = portForwardingConfigurator.m_routerInfoPtr.NativeRouterInfo;
+		var portForwardingConfigurator = (PortForwardingConfigurator)routerInfoPtr;
+		var ptr = portForwardingConfigurator.m_routerInfoPtr.NativeRouterInfo;
 		var num = Module1.SMNetLibConfigurePortForwarding(ptr);
-		operationFinishedEventArgs = new OperationFinishedEventArgs((SMNetLibRouterInfo.EResult)ptr->eResult, num, (uint)ptr->nHResult, ptr->nRouterIpPort, ptr->tszUpdateURIPtr);
+		var operationFinishedEventArgs = new OperationFinishedEventArgs((SMNetLibRouterInfo.EResult)ptr->eResult, num, (uint)ptr->nHResult, ptr->nRouterIpPort, ptr->tszUpdateURIPtr);
 		portForwardingConfigurator.raise_ConfiguratorEvent(portForwardingConfigurator, EventId.OperationFinished, operationFinishedEventArgs);
-		operationFinishedHandler = portForwardingConfigurator.OperationFinishedEvent;
-		operationFinishedHandler?.Invoke(operationFinishedEventArgs);
+		portForwardingConfigurator.OperationFinishedEvent?.Invoke(operationFinishedEventArgs);
 	}
 
 	private void OnStatusUpdated(StatusUpdatedEventArgs eventArgsPtr)
 	{
-		StatusUpdatedHandler statusUpdatedHandler = null;
 		raise_ConfiguratorEvent(this, EventId.StatusUpdated, eventArgsPtr);
-		statusUpdatedHandler = StatusUpdatedEvent;
-		statusUpdatedHandler?.Invoke(eventArgsPtr);
+		StatusUpdatedEvent?.Invoke(eventArgsPtr);
 	}
 
 	private void OnConfigValueUpdated(ConfigValueUpdatedEventArgs eventArgsPtr)
 	{
-		ConfigValueUpdatedHandler configValueUpdatedHandler = null;
 		raise_ConfiguratorEvent(this, EventId.ConfigValueUpdated, eventArgsPtr);
-		configValueUpdatedHandler = ConfigValueUpdatedEvent;
-		configValueUpdatedHandler?.Invoke(eventArgsPtr);
+		ConfigValueUpdatedEvent?.Invoke(eventArgsPtr);
 	}
 
 	private void OnAuthenticationRequested(AuthenticationRequestedEventArgs eventArgsPtr)
 	{
-		AuthenticationRequestedHandler authenticationRequestedHandler = null;
 		raise_ConfiguratorEvent(this, EventId.AuthenticationRequested, eventArgsPtr);
-		authenticationRequestedHandler = AuthenticationRequestedEvent;
-		authenticationRequestedHandler?.Invoke(eventArgsPtr);
+		AuthenticationRequestedEvent?.Invoke(eventArgsPtr);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -234,11 +222,9 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 		}
 		else
 		{
-			var routerInfoPtr = m_routerInfoPtr;
-			routerInfoPtr.NativeRouterInfo->nHostIpAddress = (uint)ipAddress;
-			var routerInfoPtr2 = m_routerInfoPtr;
-			routerInfoPtr2.NativeRouterInfo->nHostIpPort = (ushort)ipPort;
-			routerInfoPtr2.NativeRouterInfo->bCancel = 0;
+			m_routerInfoPtr.NativeRouterInfo->nHostIpAddress = (uint)ipAddress;
+			m_routerInfoPtr.NativeRouterInfo->nHostIpPort = (ushort)ipPort;
+			m_routerInfoPtr.NativeRouterInfo->bCancel = 0;
 			m_workingThreadPtr = new Thread(DoConfiguration);
 			m_workingThreadPtr.Priority = ThreadPriority.Normal;
 			m_workingThreadPtr.IsBackground = true;
@@ -261,27 +247,13 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 		}
 		else
 		{
-			var threadState = m_workingThreadPtr.ThreadState;
-			var num = ThreadState.Background;
-			if (threadState == num)
+			if (m_workingThreadPtr.ThreadState == ThreadState.Background)
 			{
-				bool result2;
-				if (Module1.SMNetLibCancelPortForwarding(m_routerInfoPtr.NativeRouterInfo) == 0)
-				{
-					var flag = true;
-					result2 = flag;
-				}
-				else
-				{
-					var flag = false;
-					result2 = flag;
-				}
-				result = result2;
+				result = Module1.SMNetLibCancelPortForwarding(m_routerInfoPtr.NativeRouterInfo) == 0;
 			}
 			else
 			{
-				var flag = false;
-				result = flag;
+				result = false;
 			}
 		}
 		return result;
@@ -291,8 +263,7 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 	{
 		get
 		{
-			var routerInfoPtr = m_routerInfoPtr;
-			return routerInfoPtr;
+			return m_routerInfoPtr;
 		}
 	}
 

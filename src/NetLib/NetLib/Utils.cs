@@ -30,8 +30,8 @@ public partial class Utils : IUtils, IObjectSafety
 
 	public virtual unsafe int GetInterfaceSafetyOptions(_GUID* iidRef, uint* supportedOptionsPtr, uint* enabledOptionsPtr)
 	{
-		*(int*)supportedOptionsPtr = 3;
-		*(int*)enabledOptionsPtr = 3;
+		*supportedOptionsPtr = 3;
+		*enabledOptionsPtr = 3;
 		var result = 0;
 		return result;
 	}
