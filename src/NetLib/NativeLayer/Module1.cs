@@ -23,7 +23,7 @@ internal static unsafe class Module1
 
 	internal static void SMNetLibDestroyRouterInfo(SMNetLibRouterInfo* pInfo)
 	{
-		SMNetLibSetString(&pInfo->tszUpdateURIPtr, null);
+		SMNetLibSetString(&pInfo->tszRouterURIPtr, null);
 		SMNetLibSetString(&pInfo->tszUserNamePtr, null);
 		SMNetLibSetString(&pInfo->tszPasswordPtr, null);
 		SMNetLibSetString(&pInfo->tszUpdateURLPtr, null);
@@ -87,7 +87,7 @@ internal static unsafe class Module1
 		pInfo->eResult = (int)SMNetLibRouterInfo.EResult.DidNotRun;
 		pInfo->nHResult = 0;
 		pInfo->nRouterIpPort = 0;
-		SMNetLibSetString(&pInfo->tszUpdateURIPtr, null);
+		SMNetLibSetString(&pInfo->tszRouterURIPtr, null);
 		var nRouterIpAddress = 0u;
 		try
 		{
@@ -127,7 +127,7 @@ internal static unsafe class Module1
 				SMNetLibWaitRouterRestart(pInfo, routerUri);
 				nRouterIpAddress = (uint)router.Address.Address;
 				pInfo->nRouterIpPort = (ushort)router.Port;
-				SMNetLibSetString(&pInfo->tszUpdateURIPtr, forwardingUri.ToString());
+				SMNetLibSetString(&pInfo->tszRouterURIPtr, forwardingUri.ToString());
 			}
 			pInfo->eResult = (int)SMNetLibRouterInfo.EResult.HttpOk;
 			return nRouterIpAddress;
@@ -145,7 +145,7 @@ internal static unsafe class Module1
 		}
 		finally
 		{
-			SMNetLibLog(pInfo, $"Result {(Result)pInfo->eResult}, HResult 0x{pInfo->nHResult:X8}, router {new IPAddress(nRouterIpAddress)}:{pInfo->nRouterIpPort} {SMNetLibGetString(pInfo->tszUpdateURIPtr)}");
+			SMNetLibLog(pInfo, $"Result {(Result)pInfo->eResult}, HResult 0x{pInfo->nHResult:X8}, router {new IPAddress(nRouterIpAddress)}:{pInfo->nRouterIpPort} {SMNetLibGetString(pInfo->tszRouterURIPtr)}");
 		}
 	}
 
@@ -188,7 +188,7 @@ internal static unsafe class Module1
 				return 0;
 			}
 			pInfo->nRouterIpPort = (ushort)locationUri.Port;
-			SMNetLibSetString(&pInfo->tszUpdateURIPtr, controlUri.ToString());
+			SMNetLibSetString(&pInfo->tszRouterURIPtr, controlUri.ToString());
 			return (uint)IPAddress.Parse(locationUri.Host).Address;
 		}
 		catch (Exception e)

@@ -13,7 +13,7 @@ internal unsafe struct SMNetLibRouterInfo
 	internal int eResult;
 	internal int nHResult;
 	internal ushort nRouterIpPort;
-	internal char* tszUpdateURIPtr;
+	internal char* tszRouterURIPtr;
 	internal uint nHostIpAddress;
 	internal ushort nHostIpPort;
 	internal char* tszUserNamePtr;

@@ -184,12 +184,12 @@ public partial class PortForwardingConfigurator : IPortForwardingConfigurator, I
 		return result;
 	}
 
-	private static unsafe void DoConfiguration(object routerInfoPtr)
+	private static unsafe void DoConfiguration(object configuratorPtr)
 	{
-		var portForwardingConfigurator = (PortForwardingConfigurator)routerInfoPtr;
-		var ptr = portForwardingConfigurator.m_routerInfoPtr.NativeRouterInfo;
-		var num = Module1.SMNetLibConfigurePortForwarding(ptr);
-		var operationFinishedEventArgs = new OperationFinishedEventArgs((SMNetLibRouterInfo.EResult)ptr->eResult, num, (uint)ptr->nHResult, ptr->nRouterIpPort, ptr->tszUpdateURIPtr);
+		var portForwardingConfigurator = (PortForwardingConfigurator)configuratorPtr;
+		var routerInfoPtr = portForwardingConfigurator.m_routerInfoPtr.NativeRouterInfo;
+		var routerIpAddress = Module1.SMNetLibConfigurePortForwarding(routerInfoPtr);
+		var operationFinishedEventArgs = new OperationFinishedEventArgs((SMNetLibRouterInfo.EResult)routerInfoPtr->eResult, routerIpAddress, (uint)routerInfoPtr->nHResult, routerInfoPtr->nRouterIpPort, routerInfoPtr->tszRouterURIPtr);
 		portForwardingConfigurator.raise_ConfiguratorEvent(portForwardingConfigurator, EventId.OperationFinished, operationFinishedEventArgs);
 		portForwardingConfigurator.OperationFinishedEvent?.Invoke(operationFinishedEventArgs);
 	}

@@ -11,15 +11,15 @@ public class StatusUpdatedEventArgs : NetLibEventArgs, IStatusUpdatedEventArgs
 {
 	private Status m_status;
 
-	private int m_param1Ptr;
+	private int m_param1;
 
-	private int m_param2Ptr;
+	private int m_param2;
 
 	internal StatusUpdatedEventArgs(Status status, int param1, int param2)
 	{
 		m_status = status;
-		m_param1Ptr = param1;
-		m_param2Ptr = param2;
+		m_param1 = param1;
+		m_param2 = param2;
 	}
 
 	public virtual Status OperationStatus
@@ -35,8 +35,8 @@ public class StatusUpdatedEventArgs : NetLibEventArgs, IStatusUpdatedEventArgs
 	{
 		get
 		{
-			var param1Ptr = m_param1Ptr;
-			return param1Ptr;
+			var param1 = m_param1;
+			return param1;
 		}
 	}
 
@@ -44,8 +44,8 @@ public class StatusUpdatedEventArgs : NetLibEventArgs, IStatusUpdatedEventArgs
 	{
 		get
 		{
-			var param2Ptr = m_param2Ptr;
-			return param2Ptr;
+			var param2 = m_param2;
+			return param2;
 		}
 	}
 }
